@@ -47,11 +47,11 @@ namespace SelnoVio
         public static void Iniciar()
         {
             Base = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
-            // The trailing backslash keeps the prefix test from accepting a sibling folder, e.g.
-            // C:\Game2 when Base is C:\Game.
-            if (!Base.EndsWith("\\"))
+            // The trailing separator (the platform's own) keeps the prefix test from accepting a
+            // sibling folder, e.g. C:\Game2 when Base is C:\Game.
+            if (!Base.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                Base += "\\";
+                Base += Path.DirectorySeparatorChar;
             }
         }
 

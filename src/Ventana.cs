@@ -22,6 +22,7 @@ namespace SelnoVio
         private static readonly Color Boton = Color.FromArgb(38, 33, 25);
         private static readonly Color Error = Color.FromArgb(240, 118, 98);
         private static readonly Color Verde = Color.FromArgb(110, 231, 160);
+        private static readonly Color Borde = Color.FromArgb(140, 112, 52);
 
         private readonly Label lblEstado, lblVersion, lblEstadoOnline, lblNoticias, lblEventos;
         private readonly BarraDorada barra;
@@ -56,7 +57,7 @@ namespace SelnoVio
             b.FlatStyle = FlatStyle.Flat;
             b.BackColor = Boton;
             b.ForeColor = Texto;
-            b.FlatAppearance.BorderColor = Color.FromArgb(140, 112, 52);
+            b.FlatAppearance.BorderColor = Borde;
             b.Cursor = Cursors.Hand;
             b.Font = new Font("Tahoma", 8.5f, FontStyle.Bold);
             Controls.Add(b);
@@ -197,7 +198,7 @@ namespace SelnoVio
             btnDiscord = NuevoBoton("Discord", 366, 394, 82, 32);
             // The Discord button only shows when a link is configured, so the click handler never
             // opens an empty URL.
-            btnDiscord.Visible = SelnoVio.Config.Valores.LinkDiscord.Length > 0;
+            btnDiscord.Visible = Ajustes.UrlDiscord.Length > 0;
 
             btnJugar = NuevoBoton("JUGAR", 584, 390, 152, 42);
             btnJugar.BackColor = Oro;
@@ -230,7 +231,7 @@ namespace SelnoVio
             btnVerificar.Click += (a, b) => Arrancar(true);
             btnWeb.Click += (a, b) => Abrir("https://selnovio.example/");
             btnCuenta.Click += (a, b) => Abrir("https://selnovio.example/registro");
-            btnDiscord.Click += (a, b) => Abrir(SelnoVio.Config.Valores.LinkDiscord);
+            btnDiscord.Click += (a, b) => Abrir(Ajustes.UrlDiscord);
         }
 
         /// <summary>
@@ -481,6 +482,55 @@ namespace SelnoVio
             catch (Exception ex)
             {
                 MessageBox.Show("No pude abrir el juego: " + ex.Message, "SelnoVio Launcher");
+            }
+        }
+
+        /// <summary>
+        /// Golden progress bar: dark track, gold fill for Valor percent (0-100) and a thin border.
+        /// </summary>
+        internal class BarraDorada : Control
+        {
+            private int valor;
+
+            public BarraDorada()
+            {
+                SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+                    | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+            }
+
+            public int Valor
+            {
+                get { return valor; }
+                set { valor = value; Invalidate(); }
+            }
+
+            protected override void OnPaint(PaintEventArgs e)
+            {
+                e.Graphics.Clear(Boton);
+                using (var relleno = new SolidBrush(Oro))
+                    e.Graphics.FillRectangle(relleno, 0, 0, Width * valor / 100, Height);
+                using (var borde = new Pen(Borde))
+                    e.Graphics.DrawRectangle(borde, 0, 0, Width - 1, Height - 1);
+            }
+        }
+
+        /// <summary>
+        /// Dark card with a thin gold border for the status, news and events blocks.
+        /// </summary>
+        internal class PanelNordico : Panel
+        {
+            public PanelNordico()
+            {
+                BackColor = Boton;
+                DoubleBuffered = true;
+                ResizeRedraw = true;
+            }
+
+            protected override void OnPaint(PaintEventArgs e)
+            {
+                base.OnPaint(e);
+                using (var borde = new Pen(Borde))
+                    e.Graphics.DrawRectangle(borde, 0, 0, Width - 1, Height - 1);
             }
         }
     }
