@@ -166,7 +166,7 @@ namespace SelnoVio.Tests
         }
 
         [Fact]
-        public void Feed_LeeElJsonDelServidor()
+        public void Feed_SinRespuestaLanzaYSinJsonNoCarga()
         {
             IWebProxy antes = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy(Servidor.Url);
@@ -175,15 +175,6 @@ namespace SelnoVio.Tests
                 Assert.ThrowsAny<Exception>(() => Actualizador.DescargarInfo(Log));
                 Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("<html>mantenimiento</html>");
                 Assert.False(Actualizador.DescargarInfo(Log).Cargado);
-
-                Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("{\"estado\": \"ONLINE\", \"online\": 42, \"noticias\": [{\"fecha\": \"13/11\", \"titulo\": \"Resets\", \"resumen\": \"700 pts\"}], \"eventos\": [{\"nombre\": \"Blood Castle\", \"tipo\": \"Evento\", \"hora\": \"14:30\"}]}");
-                InfoServidor info = Actualizador.DescargarInfo(Log);
-
-                Assert.True(info.Cargado);
-                Assert.Equal("ONLINE", info.Estado);
-                Assert.Equal(42, info.Online);
-                Assert.Equal("Resets", info.Noticias.Single().Titulo);
-                Assert.Equal("14:30", info.Eventos.Single().Hora);
             }
             finally { WebRequest.DefaultWebProxy = antes; }
         }
@@ -191,7 +182,7 @@ namespace SelnoVio.Tests
         [Fact]
         public void Ventana_MuestraElFeedYElRechazoDeLaLista()
         {
-            Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("{\"estado\": \"ONLINE\", \"online\": 42, \"noticias\": [], \"eventos\": [{\"nombre\": \"Devil Square\", \"hora\": \"15:00\"}]}");
+            Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("{\"estado\": \"ONLINE\", \"online\": 42, \"noticias\": [{\"fecha\": \"13/11\", \"titulo\": \"Resets\", \"resumen\": \"700 pts\"}], \"eventos\": [{\"nombre\": \"Devil Square\", \"hora\": \"15:00\"}]}");
             Servidor.Archivos["/parche/lista.txt"] = Encoding.UTF8.GetBytes(Ajustes.Cabecera + "\n" + Linea("f", Nuevo, "a.bmd") + "\n");
             Servidor.Archivos["/parche/lista.sig"] = new byte[384];
             Servidor.Archivos["/parche/a.bmd"] = Nuevo;
@@ -209,7 +200,7 @@ namespace SelnoVio.Tests
                     Assert.Equal("SelnoVio Launcher", v.Text);
                     Assert.Contains("● ONLINE · 42 en linea", textos());
                     Assert.Contains("15:00  ·  Devil Square", textos());
-                    Assert.Contains("Sin noticias publicadas.", textos());
+                    Assert.Contains("• [13/11] Resets\r\n  700 pts", textos());
                     Assert.Contains("La lista de archivos no tiene una firma valida. Podes jugar igual.", textos());
                     Assert.True(Todos(v).Single(c => c.Text == "JUGAR").Enabled);
                     Assert.False(Todos(v).Single(c => c.Text == "Discord").Visible);
