@@ -116,7 +116,10 @@ namespace SelnoVio
             {
                 Saltar(s, ref i);
                 if (i < s.Length && s[i] == ']') { i++; break; }
+                int antes = i;
                 a.Add(LeerValor(s, ref i));
+                // A character that starts no value (a stray '}' or ':') is skipped, so the loop moves on.
+                if (i == antes) i++;
                 Saltar(s, ref i);
                 if (i < s.Length && s[i] == ',') { i++; continue; }
                 if (i < s.Length && s[i] == ']') { i++; break; }

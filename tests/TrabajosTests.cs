@@ -175,6 +175,10 @@ namespace SelnoVio.Tests
                 Assert.ThrowsAny<Exception>(() => Actualizador.DescargarInfo(Log));
                 Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("<html>mantenimiento</html>");
                 Assert.False(Actualizador.DescargarInfo(Log).Cargado);
+                Servidor.Archivos["/api/launcher-info"] = Encoding.UTF8.GetBytes("{\"noticias\": [}], \"eventos\": [{\"nombre\": \"Blood Castle\"}]}");
+                var leido = System.Threading.Tasks.Task.Run(() => Actualizador.DescargarInfo(Log));
+                Assert.True(leido.Wait(10000));
+                Assert.Equal("Blood Castle", leido.Result.Eventos.Single().Nombre);
             }
             finally { WebRequest.DefaultWebProxy = antes; }
         }
