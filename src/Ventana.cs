@@ -481,6 +481,13 @@ namespace SelnoVio
             }
             catch (Exception ex)
             {
+                // The game did not start: the start mutex taken above is given back and closed.
+                if (origenMutex != null)
+                {
+                    try { origenMutex.ReleaseMutex(); } catch { }
+                    origenMutex.Close();
+                    origenMutex = null;
+                }
                 MessageBox.Show("No pude abrir el juego: " + ex.Message, "SelnoVio Launcher");
             }
         }
