@@ -10,7 +10,7 @@ namespace SelnoVio
         public const string VersionLauncher = "1.2";
 
         /// <summary>
-        /// 45000 ms is 45 seconds.
+        /// How long the launcher stays hidden after starting the game, holding the start mutex.
         /// </summary>
         public const int EsperaTrasJugarMs = 45000;
 

@@ -200,7 +200,7 @@ namespace SelnoVio
     internal class Manifiesto
     {
         public string Version = "";
-        public string Juego = "main.exe";
+        public string Juego = Ajustes.Juego;
         public List<Entrada> Archivos = new List<Entrada>();
 
         public static Manifiesto Leer(string texto)
@@ -396,7 +396,7 @@ namespace SelnoVio
         private static HttpWebRequest Pedido(string url, int timeoutMs)
         {
             HttpWebRequest q = (HttpWebRequest)WebRequest.Create(url);
-            q.UserAgent = "SelnoVio-Launcher/1.2";
+            q.UserAgent = "SelnoVio-Launcher/" + Ajustes.VersionLauncher;
             q.Timeout = timeoutMs;
             // Timeout bounds getting the response; ReadWriteTimeout bounds each stalled read or
             // write of the body, 30 seconds.
@@ -486,7 +486,7 @@ namespace SelnoVio
     internal class Resultado
     {
         public string Version = "";
-        public string Juego = "main.exe";
+        public string Juego = Ajustes.Juego;
         public string Mensaje = "";
         public int Bajados;
         public bool Reiniciar;

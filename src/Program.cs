@@ -106,7 +106,7 @@ namespace SelnoVio
             // A direct /jugar launch under test signing exits with code 3 before any window opens.
             if (jugar && testSigning)
             {
-                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), "SelnoVio Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 3;
             }
 

@@ -68,7 +68,7 @@ namespace SelnoVio
         {
             this.log = log;
             entornoInvalido = testSigning;
-            Text = "SelnoVio Launcher";
+            Text = Ajustes.Titulo;
             ClientSize = new Size(760, 460);
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
@@ -176,7 +176,7 @@ namespace SelnoVio
             cronEnlace.Font = new Font("Tahoma", 8.2f, FontStyle.Bold);
             cronEnlace.Location = new Point(14, 202);
             cronEnlace.AutoSize = true;
-            cronEnlace.LinkClicked += (a, b) => Abrir("https://selnovio.example/cronograma");
+            cronEnlace.LinkClicked += (a, b) => Abrir(Ajustes.UrlCronograma);
             cardEventos.Controls.Add(cronEnlace);
 
             /* --- PARCHEO --- */
@@ -213,7 +213,7 @@ namespace SelnoVio
             lblVersion.BackColor = Color.Transparent;
             lblVersion.ForeColor = TextoSuave;
             lblVersion.Font = new Font("Tahoma", 7.6f);
-            lblVersion.Text = "Launcher 1.2";
+            lblVersion.Text = "Launcher " + Ajustes.VersionLauncher;
             Controls.Add(lblVersion);
 
             // Runs after every label exists. Arrancar and AplicarFeed skip overwriting these texts
@@ -229,8 +229,8 @@ namespace SelnoVio
 
             btnJugar.Click += (a, b) => Jugar();
             btnVerificar.Click += (a, b) => Arrancar(true);
-            btnWeb.Click += (a, b) => Abrir("https://selnovio.example/");
-            btnCuenta.Click += (a, b) => Abrir("https://selnovio.example/registro");
+            btnWeb.Click += (a, b) => Abrir(Ajustes.UrlWeb);
+            btnCuenta.Click += (a, b) => Abrir(Ajustes.UrlRegistro);
             btnDiscord.Click += (a, b) => Abrir(Ajustes.UrlDiscord);
         }
 
@@ -257,7 +257,7 @@ namespace SelnoVio
             barra.Valor = pct;
             lblEstado.Text = texto;
             btnJugar.Enabled = !entornoInvalido;
-            lblVersion.Text = "Launcher 1.2  ·  Version 2026-11-13";
+            lblVersion.Text = "Launcher " + Ajustes.VersionLauncher + "  ·  Version 2026-11-13";
             var demo = new InfoServidor();
             demo.Cargado = true;
             demo.Estado = "ONLINE";
@@ -398,7 +398,7 @@ namespace SelnoVio
                         barra.Valor = 100;
                         lblEstado.Text = res.Bajados > 0 ? ("Listo: se actualizaron " + res.Bajados + " archivos.") : "Tu juego esta al dia.";
                         if (res.Version.Length > 0)
-                            lblVersion.Text = "Launcher 1.2  ·  Version " + res.Version;
+                            lblVersion.Text = "Launcher " + Ajustes.VersionLauncher + "  ·  Version " + res.Version;
                     }
                     else
                     {
@@ -416,20 +416,20 @@ namespace SelnoVio
             // because /jugar reaches Jugar without the button.
             if (SelnoVio.EntornoSistema.TestSigningActivo(log))
             {
-                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), "SelnoVio Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
-            string juego = (ultimo != null && ultimo.Juego.Length > 0) ? ultimo.Juego : "main.exe";
+            string juego = (ultimo != null && ultimo.Juego.Length > 0) ? ultimo.Juego : Ajustes.Juego;
             string ruta;
             // If the name from the update result can't be resolved, main.exe in the base folder is
             // used instead.
             try { ruta = Rutas.Completa(juego); }
-            catch { ruta = Path.Combine(Rutas.Base, "main.exe"); }
+            catch { ruta = Path.Combine(Rutas.Base, Ajustes.Juego); }
 
             if (!File.Exists(ruta))
             {
-                MessageBox.Show("No encuentro " + juego + " en la carpeta del juego.", "SelnoVio Launcher");
+                MessageBox.Show("No encuentro " + juego + " en la carpeta del juego.", Ajustes.Titulo);
                 return;
             }
             string core = Path.Combine(Rutas.Base, "Main.dll");
@@ -438,7 +438,7 @@ namespace SelnoVio
             // verify button.
             if (!File.Exists(core) || !File.Exists(premium))
             {
-                MessageBox.Show("Faltan archivos esenciales del cliente (Main.dll o main.premium). Presiona \"Verificar archivos\".", "SelnoVio Launcher");
+                MessageBox.Show("Faltan archivos esenciales del cliente (Main.dll o main.premium). Presiona \"Verificar archivos\".", Ajustes.Titulo);
                 return;
             }
             try
@@ -460,7 +460,7 @@ namespace SelnoVio
                 System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
                 // The hidden launcher keeps the start mutex for 45 seconds, then releases it and
                 // closes.
-                t.Interval = 45000;
+                t.Interval = Ajustes.EsperaTrasJugarMs;
                 t.Tick += delegate(object s, EventArgs a) {
                     t.Stop();
                     try
@@ -488,7 +488,7 @@ namespace SelnoVio
                     origenMutex.Close();
                     origenMutex = null;
                 }
-                MessageBox.Show("No pude abrir el juego: " + ex.Message, "SelnoVio Launcher");
+                MessageBox.Show("No pude abrir el juego: " + ex.Message, Ajustes.Titulo);
             }
         }
 
