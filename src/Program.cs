@@ -63,7 +63,7 @@ namespace SelnoVio
                 else if (args[i] == "/reinicio") reinicio = true;
                 else if (args[i] == "/captura" && i + 1 < args.Length) captura = args[++i];
             }
-            bool testSigning = SelnoVio.EntornoSistema.TestSigningActivo(log);
+            bool testSigning = EntornoSistema.TestSigningActivo(log);
 
             // Headless check mode. Exit code 1 means failure, 2 means a restart is needed and 0
             // means up to date.
@@ -92,12 +92,12 @@ namespace SelnoVio
                     v.ShowInTaskbar = false;
                     v.Show();
                     Application.DoEvents();
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
                     Application.DoEvents();
                     using (var bmp = new System.Drawing.Bitmap(v.Width, v.Height))
                     {
                         v.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, v.Width, v.Height));
-                        bmp.Save(captura, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp.Save(captura, ImageFormat.Png);
                     }
                 }
                 return 0;
@@ -106,7 +106,7 @@ namespace SelnoVio
             // A direct /jugar launch under test signing exits with code 3 before any window opens.
             if (jugar && testSigning)
             {
-                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 3;
             }
 

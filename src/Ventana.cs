@@ -414,9 +414,9 @@ namespace SelnoVio
         {
             // Test signing is re-checked here because it could have changed since startup, and
             // because /jugar reaches Jugar without the button.
-            if (SelnoVio.EntornoSistema.TestSigningActivo(log))
+            if (EntornoSistema.TestSigningActivo(log))
             {
-                MessageBox.Show(SelnoVio.EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(EntornoSistema.MensajeTestSigning(), Ajustes.Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
