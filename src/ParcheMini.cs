@@ -362,13 +362,7 @@ namespace SelnoVio
     // ---------------------------------------------------------------------
     internal static class Red
     {
-        #region Inner Types
-
         public delegate void Avance(long n);
-
-        #endregion
-
-        #region Methods
 
         public static void Preparar()
         {
@@ -479,8 +473,6 @@ namespace SelnoVio
             }
             return 2000 * intento;
         }
-
-        #endregion
     }
 
     internal class Resultado
