@@ -8,12 +8,12 @@ namespace SelnoVio
         private readonly string archivo;
         private readonly object lk = new object();
 
-        public Log(string a)
+        public Log(string ruta)
         {
-            archivo = a;
+            archivo = ruta;
             try
             {
-                FileInfo f = new FileInfo(a);
+                FileInfo f = new FileInfo(ruta);
                 // Past 300000 bytes the log is deleted at startup, not trimmed; errors here are
                 // ignored.
                 if (f.Exists && f.Length > 300000)
