@@ -69,8 +69,7 @@ namespace SelnoVio
             // means up to date.
             if (prueba)
             {
-                var a = new Actualizador(delegate { }, forzar, log);
-                Resultado r = a.Correr();
+                Resultado r = new Actualizador(delegate { }, forzar, log).Correr();
                 log.Escribir("PRUEBA ok=" + r.Ok + " bajados=" + r.Bajados + " reiniciar=" + r.Reiniciar + " version=" + r.Version + " testsigning=" + testSigning + " msg=" + r.Mensaje);
                 if (!r.Ok) return 1;
                 return r.Reiniciar ? 2 : 0;
